@@ -75,10 +75,10 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
             {
                 connection = value as DataFlowConnection;
                 // Copies endpoint and workspace type once; later changes on the connection do not
-                // reach this command, and a non-DataFlowConnection value makes connection null and
-                // throws here.
-                serviceEndpoint = connection.ServiceEndpoint;
-                workspaceType = connection.WorkspaceType;
+                // reach this command. A null or non-DataFlowConnection value leaves the command
+                // without a connection.
+                serviceEndpoint = connection?.ServiceEndpoint;
+                workspaceType = connection?.WorkspaceType ?? WorkspaceType.Unknown;
             }
         }
 
