@@ -164,8 +164,9 @@ namespace DataflowService
                         writer.Write((byte)1);
                         for (int i = 0; i < types.Length; i++)
                         {
-                            writer.Write(!reader.IsDBNull(i));
-                            if (reader.IsDBNull(i))
+                            bool isNull = reader.IsDBNull(i);
+                            writer.Write(!isNull);
+                            if (isNull)
                             {
                                 continue;
                             }
