@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -20,11 +21,12 @@ namespace Tests
         {
             new Column("Id", DbType.Int32), new Column("Price", DbType.Double), new Column("Rank", DbType.Int32),
             new Column("Count", DbType.Int64), new Column("Amount", DbType.Decimal), new Column("When", DbType.DateTime),
-            new Column("Flag", DbType.Boolean), new Column("Name", DbType.String),
+            new Column("Flag", DbType.Boolean), new Column("Name", DbType.String), new Column("Small", DbType.Int16),
         });
 
         /// <summary>
-        /// Rows in shuffled order, every nullable column null now and then, and prices that repeat.
+        /// Rows in shuffled order, every column but the id null now and then, prices that repeat and
+        /// times with fractions of a second.
         /// </summary>
         private static List<IReadOnlyRow> Rows(int count)
         {
@@ -32,7 +34,8 @@ namespace Tests
             return Enumerable.Range(0, count).OrderBy(_ => random.Next()).Select(i => (IReadOnlyRow)new Row(Schema, new object[]
             {
                 i, i % 13 == 0 ? null : (i % 500) * 1.25, i % 7 == 0 ? null : i % 50, i % 11 == 0 ? null : i * 100000000L,
-                i % 5 == 0 ? null : i / 8m, i % 3 == 0 ? null : new DateTime(2026, 1, 1).AddMinutes(i), i % 4 == 0 ? null : i % 2 == 0, "name" + i,
+                i % 5 == 0 ? null : i / 8m, i % 3 == 0 ? null : new DateTime(2026, 1, 1).AddMinutes(i).AddTicks(i * 1234567), i % 4 == 0 ? null : i % 2 == 0,
+                i % 6 == 0 ? null : "name" + i, i % 9 == 0 ? null : (short)i,
             })).ToList();
         }
 
@@ -50,6 +53,9 @@ namespace Tests
         [Fact]
         public void SortYieldsEveryRowInOrderThroughChunksOnDisk()
         {
+            // A culture with comma decimals and day-first dates must not change what comes back.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             List<IReadOnlyRow> input = Rows(2500);
             var before = ChunkFiles();
             var plugin = new SortExtensions();
@@ -72,6 +78,7 @@ namespace Tests
             Assert.Equal(prices.OrderBy(price => price), prices);
             var inputById = input.ToDictionary(row => (int)row[0]);
             Assert.All(output, row => Assert.Equal(inputById[(int)row["id"]], row.ToArray()));
+            CultureInfo.CurrentCulture = culture;
         }
 
         [Fact]

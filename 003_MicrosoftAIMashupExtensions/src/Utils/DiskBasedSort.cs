@@ -89,10 +89,11 @@ namespace Microsoft.AI.Mashup.Extensions.Utils
                                 {
                                     for (int iColumn = 0; iColumn < this.memoryBuffer[iRow].Length; iColumn++)
                                     {
-                                        // Every value is written as invariant-culture text. A null
-                                        // becomes an empty field, and the nullable converters turn
-                                        // that back into null on read.
-                                        csvWriter.WriteField(Convert.ToString(this.memoryBuffer[iRow][iColumn], CultureInfo.InvariantCulture));
+                                        // Every value is written as invariant-culture text, dates in the
+                                        // round-trip format that keeps fractions of a second. A null
+                                        // becomes an empty field, which is read back as null.
+                                        var value = this.memoryBuffer[iRow][iColumn];
+                                        csvWriter.WriteField(value is DateTime || value is DateTimeOffset ? ((IFormattable)value).ToString("o", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture));
                                     }
 
                                     // release the row
@@ -160,8 +161,8 @@ namespace Microsoft.AI.Mashup.Extensions.Utils
                         {
                             // Columns are read by position and converted back to their schema
                             // types. This relies on the write order matching the schema order
-                            // exactly.
-                            this.CurrentRow[iColumn] = this.csvReader.GetField(this.schema[iColumn].Item2, iColumn);
+                            // exactly. An empty field is a null, whatever the type.
+                            this.CurrentRow[iColumn] = this.csvReader.GetField(iColumn).Length == 0 ? null : this.csvReader.GetField(this.schema[iColumn].Item2, iColumn);
                         }
                     }
                 }
@@ -418,6 +419,7 @@ namespace Microsoft.AI.Mashup.Extensions.Utils
         public async Task<ISortedData> SortAsync(List<Tuple<string, Type>> schema, IEnumerable<IEnumerable<object>> data, int sortColIndex, string tempFolder, int maxBufferRows)
         {
             var bufferList = new List<ChunkBuffer>();
+            Task lastOp = Task.CompletedTask;
             try
             {
                 var cb = NewBuffer();
@@ -427,7 +429,6 @@ namespace Microsoft.AI.Mashup.Extensions.Utils
                 // We consume input data into chunks and sort each chunk separately.
                 // Then we'd get N sorted buffers which are merge-sorted using a heap.
                 long bufferRows = 0;
-                Task lastOp = Task.CompletedTask;
                 foreach (var row in data)
                 {
                     // Checking before the push means a chunk is flushed only when another row
@@ -461,7 +462,9 @@ namespace Microsoft.AI.Mashup.Extensions.Utils
             catch (Exception)
             {
                 // If anything fails, every chunk created so far, including ones already on disk,
-                // is disposed so its temp file is removed.
+                // is disposed so its temp file is removed. A flush still running is waited for
+                // first, so that the file and reader it makes are released too.
+                await lastOp.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                 bufferList.ForEach(buf => buf?.Dispose());
                 throw;
             }
@@ -480,6 +483,11 @@ namespace Microsoft.AI.Mashup.Extensions.Utils
         public static CsvHelper.Configuration.Configuration GetCsvReaderConfig()
         {
             var config = new CsvHelper.Configuration.Configuration();
+            // Values are written as invariant-culture text, so they are parsed the same way. The
+            // delimiter stays the current culture's, as the writer's does.
+            config.CultureInfo = CultureInfo.InvariantCulture;
+            // Dates come back with the kind or offset they were written with.
+            config.TypeConverterOptionsCache.GetOptions<DateTime>().DateTimeStyle = DateTimeStyles.RoundtripKind;
             // An empty field in an int column is treated as null.
             config.TypeConverterOptionsCache.GetOptions<int>().NullValues.Add(String.Empty);
             ReplaceWithNullableConverter<int>(config);
