@@ -39,7 +39,7 @@ namespace Tests
             Assert.True(parameters.Contains("@City"));
             Assert.Equal(0, parameters.IndexOf("@City"));
             Assert.Equal(-1, parameters.IndexOf("@staff"));
-            Assert.Same(second, parameters["@city"]);
+            Assert.Same(first, parameters["@city"]);
             Assert.Throws<UserErrorException>(() => parameters.IndexOf((object)"@city"));
 
             Assert.Throws<UserErrorException>(() => parameters.CopyTo(new object[2], 0));

@@ -128,7 +128,9 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
             // The timeout source starts here, so CommandTimeout covers token fetch, retries and
-            // the query together; the default 21600 seconds is 6 hours.
+            // the query together; the default 21600 seconds is 6 hours. The previous run's source
+            // is disposed first, so its timer is released.
+            this.cts?.Dispose();
             this.cts = new CancellationTokenSource(TimeSpan.FromSeconds(this.CommandTimeout));
 
             // Runs the async path synchronously through the JoinableTaskFactory to avoid blocking
@@ -173,10 +175,10 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
                {
                    // Update the flag that indicates whether or not a token refresh is needed.
                    // Refresh the token only if:
-                   // 1. Token has expired.
+                   // 1. Token has expired, or expires within the services' time skew.
                    // 2. Service returns a 'x-ms-wrong-node' header.
 
-                   if ((exception.HttpStatusCode == HttpStatusCode.Unauthorized && mwcToken != null && mwcToken.ValidTo < DateTimeOffset.UtcNow - this.servicesTimeSkew) ||
+                   if ((exception.HttpStatusCode == HttpStatusCode.Unauthorized && mwcToken != null && mwcToken.ValidTo < DateTimeOffset.UtcNow + this.servicesTimeSkew) ||
                        (exception.HttpStatusCode == HttpStatusCode.BadRequest && exception.ResponseHeaders != null && exception.ResponseHeaders.Any(r => r.Key.Equals("x-ms-wrong-node"))))
                    {
                        // Set before returning Continue so the next attempt bypasses the cached

@@ -72,11 +72,15 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
                 return;
             }
 
+            // The desktop key is closed when the constructor ends, on every path below.
+            using RegistryKey desktopRegistryKey = powerBIDesktopRegistryKey;
+
             try
             {
                 // The discovery URL is read from a different key than the desktop key, and a
                 // non-empty value wins over PowerBIServiceUrl.
-                var powerBIDiscoveryUrlString = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Microsoft Power BI", false).GetValue("PowerBIDiscoveryUrl", string.Empty) as string;
+                using RegistryKey powerBIRegistryKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Microsoft Power BI", false);
+                var powerBIDiscoveryUrlString = powerBIRegistryKey.GetValue("PowerBIDiscoveryUrl", string.Empty) as string;
                 if (!string.IsNullOrEmpty(powerBIDiscoveryUrlString))
                 {
                     powerBiServiceUrl = powerBIDiscoveryUrlString;

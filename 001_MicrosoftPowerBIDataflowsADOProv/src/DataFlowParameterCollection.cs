@@ -175,12 +175,11 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
         }
 
         /// <summary>
-        /// Unlike IndexOf, this returns the last match, using invariant-culture comparison, so with
-        /// duplicate names the two can disagree.
+        /// Like IndexOf, this returns the first match, using ordinal, case-insensitive comparison.
         /// </summary>
         protected override DbParameter GetParameter(string parameterName)
         {
-            return this.parameters.LastOrDefault(p => p.ParameterName.Equals(parameterName, StringComparison.InvariantCultureIgnoreCase));
+            return this.parameters.FirstOrDefault(p => p.ParameterName.Equals(parameterName, StringComparison.OrdinalIgnoreCase));
         }
 
         protected override void SetParameter(int index, DbParameter value)
