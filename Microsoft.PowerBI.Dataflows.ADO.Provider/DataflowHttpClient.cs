@@ -105,8 +105,7 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
                 if (response.IsSuccessStatusCode)
                 {
                     var payload = await response.Content.ReadAsStringAsync();
-                    var value = JsonConvert.DeserializeObject<ClusterAssignmentRecord>(payload);
-                    return value;
+                    return JsonConvert.DeserializeObject<ClusterAssignmentRecord>(payload);
                 }
                 else
                 {
@@ -144,9 +143,7 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
                 {
                     var payload = await response.Content.ReadAsStringAsync();
                     var value = JsonConvert.DeserializeObject<IEnumerable<Workspace>>(payload);
-                    var workspace = value.SingleOrDefault(w => match(w, workspaceId));
-
-                    return workspace;
+                    return value.SingleOrDefault(w => match(w, workspaceId));
                 }
                 else
                 {
@@ -188,8 +185,7 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
 
                     if (response.IsSuccessStatusCode)
                     {
-                        var value = JsonConvert.DeserializeObject<MWCTokenResponse>(payload);
-                        return value;
+                        return JsonConvert.DeserializeObject<MWCTokenResponse>(payload);
                     }
                     else
                     {
@@ -198,9 +194,9 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
                         // DataflowProviderException.
                         try
                         {
-                            var deserialiedErrorResponse = JsonConvert.DeserializeObject<PowerBIApiErrorResponse>(payload);
+                            var deserializedErrorResponse = JsonConvert.DeserializeObject<PowerBIApiErrorResponse>(payload);
 
-                            if (deserialiedErrorResponse?.Error?.PowerBIErrorDetails?.ExceptionCulprit == ExceptionCulprit.User)
+                            if (deserializedErrorResponse?.Error?.PowerBIErrorDetails?.ExceptionCulprit == ExceptionCulprit.User)
                             {
                                 throw new DataflowProviderException(payload, response.StatusCode);
                             }
@@ -267,7 +263,7 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
                 // dispose.
                 response.Dispose();
 
-                Microsoft.ServicePlatform.Exceptions.DataContracts.ExceptionData exceptionData = null;
+                ExceptionData exceptionData = null;
 
                 // When the body is not ExceptionData JSON, the error falls back to an ApiException
                 // that carries the raw message.
@@ -294,7 +290,7 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
 
                 if (exceptionData != null)
                 {
-                    throw ServicePlatform.Exceptions.Core.ExceptionUtility.DeserializeFromDataContract(exceptionData);
+                    throw ExceptionUtility.DeserializeFromDataContract(exceptionData);
                 }
                
                 var apiException = new ApiException(
