@@ -51,7 +51,7 @@ namespace Microsoft.PowerBI.Dataflows.ADO.Provider
         }
 
         // Default to a sufficiently long command timeout.
-        public override int CommandTimeout { get; set; } = 21600; // 6 hours
+        public override int CommandTimeout { get; set; } = DataflowHttpClient.DefaultTimeoutInSeconds; // 6 hours
 
         public override UpdateRowSource UpdatedRowSource
         {
