@@ -35,7 +35,7 @@ namespace Microsoft.AI.Mashup.Extensions
         private IRowSchema schema;
 
         /// <summary>
-        /// Function exposed to DAX which uses DiskBasedSort on given input data, sorted by the sortColummnName.
+        /// Function exposed to DAX which uses DiskBasedSort on given input data, sorted by the sortColumnName.
         /// Sort is performed in chunks and does sort-merge to perform sort of large dataset while controlling memory pressure. 
         /// </summary>
         /// <param name="data">Data sequence</param>
@@ -51,7 +51,7 @@ namespace Microsoft.AI.Mashup.Extensions
             // The body is an iterator, so nothing here runs until the engine starts enumerating
             // the result, and the scope and sorted data are disposed only when enumeration ends or
             // the enumerator is disposed.
-            using (var sScope = new ExtensionScope(nameof(this.ExternalSort)))
+            using (new ExtensionScope(nameof(this.ExternalSort)))
             {
                 Check.AssertArgumentNotNull(data, nameof(data));
 
@@ -61,8 +61,8 @@ namespace Microsoft.AI.Mashup.Extensions
                 // fractional value is rounded by Convert.ToInt32 (1500.5 becomes 1500).
                 Check.Validate(maxBufferRows >= MinBufferRows, StringErrCodes.InvalidParameterValue, maxBufferRows, nameof(maxBufferRows));
                 var tempFolder = System.IO.Path.GetTempPath();
-                var st = new Stopwatch();
-                st.Start();
+                var stopwatch = new Stopwatch();
+                stopwatch.Start();
                 ATracer.LogMessage($"Calling DiskBasedSort with temp folder:{tempFolder} MaxBufferRows:{maxBufferRows} Sort:{sortColumnIndex}");
                 var sorter = new DiskBasedSort();
 
@@ -75,7 +75,7 @@ namespace Microsoft.AI.Mashup.Extensions
                                                     tempFolder,
                                                     Convert.ToInt32(maxBufferRows)).GetAwaiter().GetResult())
                 {
-                    ATracer.LogMessage($"Sort completed:{st.ElapsedMilliseconds} ms");
+                    ATracer.LogMessage($"Sort completed:{stopwatch.ElapsedMilliseconds} ms");
 
                     // Built once per call and shared by every output row. Lookups ignore case, so
                     // "Price" and "price" both find the same column. Two columns differing only in
@@ -92,8 +92,8 @@ namespace Microsoft.AI.Mashup.Extensions
                         yield return new RowOnObjectArray(colNameLookup, row);
                     }
 
-                    ATracer.LogMessage($"Merge completed:{st.ElapsedMilliseconds} ms");
-                    st.Stop();
+                    ATracer.LogMessage($"Merge completed:{stopwatch.ElapsedMilliseconds} ms");
+                    stopwatch.Stop();
                 }
             }
         }
@@ -111,7 +111,7 @@ namespace Microsoft.AI.Mashup.Extensions
                         string sortColumnName,
                         double maxBufferRows)
         {
-            using (var sScope = new ExtensionScope("AI.ExternalSort"))
+            using (new ExtensionScope("AI.ExternalSort"))
             {
                 Check.AssertArgumentNotNull(schema, nameof(schema));
                 // Rejecting a bad buffer size here surfaces the error at compile time instead of

@@ -64,8 +64,8 @@ namespace Microsoft.AI.Mashup.Extensions.Utils
             /// </summary>
             public async Task SortAsync(bool flushToDisk)
             {
-                var swt = new Stopwatch();
-                swt.Start();
+                var stopwatch = new Stopwatch();
+                stopwatch.Start();
 
                 // Yield makes the caller's await return straight away, so the caller can keep
                 // reading input into the next chunk while this chunk sorts and flushes on another
@@ -132,8 +132,8 @@ namespace Microsoft.AI.Mashup.Extensions.Utils
                 // straight away. An empty chunk leaves CurrentRow null.
                 this.MoveNext();
 
-                swt.Stop();
-                ATracer.LogMessage($"Sorted {rowCount} rows in {swt.ElapsedMilliseconds}ms. FlushToDIsk:{flushToDisk}");
+                stopwatch.Stop();
+                ATracer.LogMessage($"Sorted {rowCount} rows in {stopwatch.ElapsedMilliseconds}ms. FlushToDIsk:{flushToDisk}");
             }
 
             /// <summary>
